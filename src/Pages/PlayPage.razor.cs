@@ -180,8 +180,7 @@ public class PlayPage : ComponentBase
             __builder.OpenComponent<InputNumber<double>>(68);
             __builder.AddAttribute(69, "step", "0.1");
             __builder.AddAttribute(70, "Value", masqueattime);
-            // Writing here moves both the mask's time and the player position, but the list is not
-            // re-sorted until the next load or new mask.
+            // Writing here moves the mask's time and the player position, and re-sorts the list.
             __builder.AddAttribute(71, "ValueChanged", EventCallback.Factory.CreateInferred(this, __value => masqueattime = __value, masqueattime));
             __builder.AddAttribute(72, "ValueExpression", (System.Linq.Expressions.Expression<Func<double>>)(() => masqueattime));
             __builder.AddAttribute(73, "ChildContent", (RenderFragment)((__builder2) =>
@@ -349,6 +348,7 @@ public class PlayPage : ComponentBase
             if (videomasque != null && videomasque.infomasque != null)
             {
                 videomasque.infomasque.attime = value;
+                sortmasquelist();
                 VideoPlayer.currenttime = value;
             }
         }
