@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.Json;
+using lantato.helpers;
 using lantato.modeles;
 using Microsoft.Playwright;
 using Xunit;
@@ -68,7 +68,7 @@ public class BrowserTests
             await page.GetByText("nouvelle ligne").ClickAsync();
             var download = await page.RunAndWaitForDownloadAsync(() => page.GetByText("sauvegarder").ClickAsync());
             Assert.Equal("song.jwk", download.SuggestedFilename);
-            var saved = JsonSerializer.Deserialize<List<Infomasque>>(File.ReadAllText(await download.PathAsync()));
+            var saved = Json.createfromjsonstream<List<Infomasque>>(File.OpenRead(await download.PathAsync()));
             Assert.Equal(new[] { 1, 1.5, 2 }, saved.Select(m => m.attime));
             var line = Assert.Single(saved[1].Infolignes);
             Assert.Equal((0, 10), (line.pctop, line.pcheight));
