@@ -48,6 +48,13 @@ public class BrowserTests
             await page.GotoAsync(url + "/Play");
             await page.GetByText("nouvelle ligne").WaitForAsync();
 
+            // The file saved before any video holds no list; it, a file over the size limit and
+            // one that is no JSON must leave the app running.
+            var empty = await page.RunAndWaitForDownloadAsync(() => page.GetByText("sauvegarder").ClickAsync());
+            await page.SetInputFilesAsync("#videochoice", await empty.PathAsync());
+            await page.SetInputFilesAsync("#videochoice", new FilePayload { Name = "big.jwk", MimeType = "application/json", Buffer = Encoding.UTF8.GetBytes("[" + string.Join(",", Enumerable.Repeat(masks.Trim('[', ']'), 5000)) + "]") });
+            await page.SetInputFilesAsync("#videochoice", new FilePayload { Name = "song.jwk", MimeType = "application/json", Buffer = Encoding.UTF8.GetBytes("song") });
+
             await page.SetInputFilesAsync("#inputfile", Path.Combine(AppContext.BaseDirectory, "data/song.live.mp4"));
             await page.WaitForFunctionAsync("""
                 () => { const v = document.getElementById('videoplayer'), s = document.querySelector('.masque svg');

@@ -100,6 +100,12 @@ public class PlayPageTests : BunitContext
         Assert.Equal("320", page.Find(".masque svg").GetAttribute("width"));
         Assert.Equal("225", page.Find(".masque svg").GetAttribute("height"));
         Assert.Empty(listtimes());
+
+        loadmasks(masks);
+        page.WaitForAssertion(() => Assert.Equal(2, listtimes().Length));
+        choosevideo();
+        click("nouveau masque");
+        Assert.Equal(new[] { "0", "5", "8" }, listtimes());
     }
 
     [Fact]

@@ -364,21 +364,30 @@ public class PlayPage : ComponentBase
         // this is where you will read the stream from browser,
         // so this is the point when the user actually uploads something
         // this will upload a maximum of 512000 bytes
-        await e.File.OpenReadStream(512000).CopyToAsync(ms);
-
-        var options = new JsonSerializerOptions
+        try
         {
-            WriteIndented = true, // Controls whether to format the JSON with indentation
-        };
-        // Rewind after copying, otherwise deserialisation would start at the end and see no data.
-        ms.Position = 0;
-        masquelist = Json.createfromjsonstream<List<Infomasque>>(ms);
+            await using var stream = e.File.OpenReadStream(512000);
+            await stream.CopyToAsync(ms);
+
+            var options = new JsonSerializerOptions
+            {
+                WriteIndented = true, // Controls whether to format the JSON with indentation
+            };
+            // Rewind after copying, otherwise deserialisation would start at the end and see no data.
+            ms.Position = 0;
+            masquelist = Json.createfromjsonstream<List<Infomasque>>(ms);
+        }
+        catch (Exception ex) when (ex is IOException || ex is JsonException)
+        {
+            // A larger file, or one that is no JSON, leaves the list as it was.
+            return;
+        }
 
         sortmasquelist();
 
-        // If the file holds an empty list, nothing is selected and the overlay keeps its previous
-        // mask.
-        if (masquelist.Count != 0)
+        // If the file holds an empty list, or none (saved before any video), nothing is selected
+        // and the overlay keeps its previous mask.
+        if (masquelist != null && masquelist.Count != 0)
         {
             videomasque.infomasque = masquelist[0];
             comboselectmasque = masquelist[0];
@@ -560,7 +569,7 @@ public class PlayPage : ComponentBase
             videomasque.height = videoheight;
             videomasque.updatedim();
         }
-        masquelist = new List<Infomasque>();
+        masquelist ??= new List<Infomasque>();
 
 
 

@@ -48,7 +48,7 @@ public class Masque : ComponentBase
 
 
         __builder.CloseElement();
-        __builder.AddMarkupContent(13, "\r\n}\r\n");
+        __builder.AddMarkupContent(13, "\r\n");
     }
 
     /// <summary>
