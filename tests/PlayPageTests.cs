@@ -35,7 +35,7 @@ public class PlayPageTests : BunitContext
 
     void choosevideo()
     {
-        page.InvokeAsync(() => PlayPage.xxx("blob:video", "song.live.mp4"));
+        page.InvokeAsync(() => PlayPage.staticchangevideoto("blob:video", "song.live.mp4"));
         page.Find("video").TriggerEvent("onloadeddata", EventArgs.Empty);
     }
 

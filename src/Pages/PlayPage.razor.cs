@@ -116,7 +116,7 @@ public class PlayPage : ComponentBase
         __builder.AddAttribute(42, "onloadeddata", new Action(videodataloaded));
         __builder.OpenElement(43, "source");
         // Static field, so the URL survives across page instances; it is set from JS through the
-        // xxx callback, not from the hidden file input directly.
+        // staticchangevideoto callback, not from the hidden file input directly.
         __builder.AddAttribute(44, "src", videourl);
         __builder.AddAttribute(45, "type", "video/mp4");
         __builder.CloseElement();
@@ -579,7 +579,8 @@ public class PlayPage : ComponentBase
 
 
     /// <summary>
-    /// Uses the static videourl, which xxx sets just before calling, rather than the url argument.
+    /// Uses the static videourl, which staticchangevideoto sets just before calling, rather than
+    /// the url argument.
     /// </summary>
     private async void changevideoto(string url)
     {
@@ -626,7 +627,7 @@ public class PlayPage : ComponentBase
     /// Called from JS when a video is chosen; pageinstance must already be set by the first render.
     /// </summary>
     [JSInvokable]
-    public static Task<int> xxx(string url, String originalfilename)
+    public static Task<int> staticchangevideoto(string url, String originalfilename)
     {
 
         videourl = url;

@@ -2,7 +2,7 @@
 function preparejscode() {
     document.getElementById("inputfile").addEventListener("change", e => {
         const file = e.target.files[0];
-        DotNet.invokeMethodAsync("lantato", "xxx", URL.createObjectURL(file), file.name);
+        DotNet.invokeMethodAsync("lantato", "staticchangevideoto", URL.createObjectURL(file), file.name);
     });
     document.getElementById("videoplayer").addEventListener("timeupdate", e => {
         DotNet.invokeMethodAsync("lantato", "statictimechanged", e.target.currentTime);
