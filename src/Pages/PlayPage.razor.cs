@@ -71,9 +71,9 @@ public class PlayPage : ComponentBase
         __builder.AddMarkupContent(9, "<label for=\"inputfile\" class=\"btn btn-primary\">Choisir la vidéo</label>\r\n<input type=\"file\" id=\"inputfile\" style=\"display:none\">");
         __builder.OpenElement(10, "button");
         __builder.AddAttribute(11, "class", "btn btn-primary");
-        // Passed as a plain Action, so the click runs uploadjwk without Blazor awaiting it; its
+        // Passed as a plain Action, so the click runs savejwk without Blazor awaiting it; its
         // async work continues after the handler returns.
-        __builder.AddAttribute(12, "onclick", new Action(uploadjwk));
+        __builder.AddAttribute(12, "onclick", new Action(savejwk));
         __builder.AddContent(13, "sauvegarder ");
         __builder.CloseElement();
         __builder.OpenElement(14, "button");
@@ -681,7 +681,7 @@ public class PlayPage : ComponentBase
     /// Saves the mask list under the video's name up to its first dot: "song.live.mp4" gives
     /// "song.jwk"; with no dot, or before any video, it is "lantato.jwk".
     /// </summary>
-    async void uploadjwk()
+    async void savejwk()
     {
         var vfilename = "lantato";
         int i = videofilename.IndexOf('.');
