@@ -51,9 +51,9 @@ public class BrowserTests
             // The file saved before any video holds no list; it, a file over the size limit and
             // one that is no JSON must leave the app running.
             var empty = await page.RunAndWaitForDownloadAsync(() => page.GetByText("sauvegarder").ClickAsync());
-            await page.SetInputFilesAsync("#videochoice", await empty.PathAsync());
-            await page.SetInputFilesAsync("#videochoice", new FilePayload { Name = "big.jwk", MimeType = "application/json", Buffer = Encoding.UTF8.GetBytes("[" + string.Join(",", Enumerable.Repeat(masks.Trim('[', ']'), 5000)) + "]") });
-            await page.SetInputFilesAsync("#videochoice", new FilePayload { Name = "song.jwk", MimeType = "application/json", Buffer = Encoding.UTF8.GetBytes("song") });
+            await page.SetInputFilesAsync("#masquechoice", await empty.PathAsync());
+            await page.SetInputFilesAsync("#masquechoice", new FilePayload { Name = "big.jwk", MimeType = "application/json", Buffer = Encoding.UTF8.GetBytes("[" + string.Join(",", Enumerable.Repeat(masks.Trim('[', ']'), 5000)) + "]") });
+            await page.SetInputFilesAsync("#masquechoice", new FilePayload { Name = "song.jwk", MimeType = "application/json", Buffer = Encoding.UTF8.GetBytes("song") });
 
             await page.SetInputFilesAsync("#inputfile", Path.Combine(AppContext.BaseDirectory, "data/song.live.mp4"));
             await page.WaitForFunctionAsync("""
@@ -62,7 +62,7 @@ public class BrowserTests
                             && s.getAttribute('height') == v.clientHeight - Math.floor(v.clientHeight / 10); }
                 """);
 
-            await page.SetInputFilesAsync("#videochoice", new FilePayload { Name = "masks.jwk", MimeType = "application/json", Buffer = Encoding.UTF8.GetBytes(masks) });
+            await page.SetInputFilesAsync("#masquechoice", new FilePayload { Name = "masks.jwk", MimeType = "application/json", Buffer = Encoding.UTF8.GetBytes(masks) });
             await page.WaitForFunctionAsync("() => document.getElementById('videoplayer').currentTime == 1");
             await page.Locator("td", new() { HasTextString = "2" }).Last.ClickAsync();
             await page.WaitForFunctionAsync("() => document.getElementById('videoplayer').currentTime == 2");

@@ -61,9 +61,9 @@ public class PlayPage : ComponentBase
             __builder2.AddContent(2, "Play");
         }));
         __builder.CloseComponent();
-        __builder.AddMarkupContent(3, "<label for=\"videochoice\" class=\"btn btn-primary\">Choisir le masque</label>\r\n");
+        __builder.AddMarkupContent(3, "<label for=\"masquechoice\" class=\"btn btn-primary\">Choisir le masque</label>\r\n");
         __builder.OpenComponent<InputFile>(4);
-        __builder.AddAttribute(5, "id", "videochoice");
+        __builder.AddAttribute(5, "id", "masquechoice");
         __builder.AddAttribute(6, "OnChange", EventCallback.Factory.Create<InputFileChangeEventArgs>(this, loadjwk));
         __builder.AddAttribute(7, "style", "display:none");
         __builder.CloseComponent();
