@@ -276,10 +276,6 @@ public class PlayPage : ComponentBase
 
     }
 
-    /// <summary>
-    /// Backing fields are crossed with the properties below: decalagevertical stores into
-    /// _hauteurligne and hauteurligne into _decalagevertical.
-    /// </summary>
     int _decalagevertical = 0;
     int _hauteurligne = 0;
     private List<Infomasque> masquelist;
@@ -461,7 +457,7 @@ public class PlayPage : ComponentBase
         }
     }
 
-    private int decalagevertical
+    private int hauteurligne
     {
         get
         {
@@ -474,7 +470,7 @@ public class PlayPage : ComponentBase
         }
     }
 
-    private int hauteurligne
+    private int decalagevertical
     {
         get
         {
