@@ -251,7 +251,7 @@ public class PlayPage : ComponentBase
     /// </summary>
     RenderFragment selectmasquefragment(EditContext context)
     {
-        RenderFragment rend = (_) =>
+        return (_) =>
         {
             _.OpenComponent<InputSelect<Infomasque>>(0);
             _.AddAttribute(1, "Value", comboselectmasque);
@@ -272,7 +272,6 @@ public class PlayPage : ComponentBase
             ));
             _.CloseComponent();
         };
-        return rend;
 
     }
 
@@ -364,11 +363,6 @@ public class PlayPage : ComponentBase
         {
             await using var stream = e.File.OpenReadStream(512000);
             await stream.CopyToAsync(ms);
-
-            var options = new JsonSerializerOptions
-            {
-                WriteIndented = true, // Controls whether to format the JSON with indentation
-            };
             // Rewind after copying, otherwise deserialisation would start at the end and see no data.
             ms.Position = 0;
             masquelist = Json.createfromjsonstream<List<Infomasque>>(ms);
@@ -542,7 +536,7 @@ public class PlayPage : ComponentBase
     /** changement de source pour la video */
     private async void changevideo()
     {
-        await js.InvokeVoidAsync("changesource", new object[] { videourl });
+        await js.InvokeVoidAsync("changesource", videourl);
         StateHasChanged();
 
     }
@@ -550,11 +544,9 @@ public class PlayPage : ComponentBase
     /** declenche au changement de la source video */
     private async void videodataloaded()
     {
-        var w = await js.InvokeAsync<Int32>("playerclientwidth");
-        videowidth = w;
+        videowidth = await js.InvokeAsync<Int32>("playerclientwidth");
 
-        w = await js.InvokeAsync<Int32>("playerclientheight");
-        videoheight = w;
+        videoheight = await js.InvokeAsync<Int32>("playerclientheight");
 
         if (videomasque != null)
         {
@@ -580,7 +572,7 @@ public class PlayPage : ComponentBase
     /// </summary>
     private async void changevideoto(string url)
     {
-        await js.InvokeVoidAsync("changesource", new object[] { videourl });
+        await js.InvokeVoidAsync("changesource", videourl);
         StateHasChanged();
     }
 

@@ -145,11 +145,7 @@ public class Masque : ComponentBase
 
     int yligne(int n)
     {
-        int tmp = 0;
-        tmp = n * prop(height, espacementligne);
-
-        tmp = centery(-hauteurligne / 2) + tmp;
-        return tmp;
+        return centery(-hauteurligne / 2) + n * prop(height, espacementligne);
     }
 
     /// <summary>
